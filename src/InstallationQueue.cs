@@ -13,7 +13,6 @@ using CommonProgressing.ExternalMsi;
 using System.ServiceProcess;
 using System.Management;
 using System.Windows.Forms;
-using WixSharp;
 
 namespace Downloader
 {
@@ -96,6 +95,7 @@ namespace Downloader
 
                                 var msiSetup = new MsiSetup(installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments, Program.isQuietMode);
                                 msiSetup.SetupComplete += MsiSetup_SetupComplete;
+                                msiSetup.Start();
 
                                 Program.isMSIRunning = true;
                                 StartInstall?.Invoke(filePath, null);
@@ -166,7 +166,7 @@ namespace Downloader
                                             var dotNetLogFile = tempDirectory.GetFiles(logNameStartWith, SearchOption.TopDirectoryOnly).OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
                                             if (dotNetLogFile != null)
                                             {
-                                                ActionStatus.SendFile(dotNetLogFile.FullName, FileMessage.UploadFileType.DotNetLog);
+                                                ActionStatus.SendFile(dotNetLogFile.FullName, FileMessage.UploadFileType.DotnetInstallationLogFile);
                                             }
                                         }
 

@@ -276,6 +276,7 @@ namespace Downloader
             isVirtualizationEnabled = IsVirtualizationEnabled(sysInfo.OS.ToLowerInvariant().Contains("windows 7"), is64OS, out virtualizationData);
             log.Info(string.Format("Virtualization enabled: {0}", isVirtualizationEnabled));
             ActionStatus.Initialize(installId, Application.ProductVersion, sUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
+            haxmInstalled = IsHaxmInstalled();
             ActionStatus.SendSysInfo(sysInfo, haxmData, virtualizationData, bandwidth);
             ActionStatus.SendStatus(Status.DownloaderInitialization);
 
@@ -314,7 +315,7 @@ namespace Downloader
                     string filePath = @"havdetectiontool\sources\" + architecture + @"\havtool.exe";
                     filePath = Path.Combine(Application.StartupPath, filePath);
 
-                    if (File.Exists(filePath))
+                    if (System.IO.File.Exists(filePath))
                     {
                         using (var process = new Process())
                         {
@@ -474,9 +475,9 @@ namespace Downloader
                     client.DownloadFile(new Uri(jsonUrl + "?q=" + new Random().Next().ToString()), jsonFile);
                 }
 
-                if (File.Exists(jsonFile))
+                if (System.IO.File.Exists(jsonFile))
                 {
-                    string jsonText = File.ReadAllText(jsonFile);
+                    string jsonText = System.IO.File.ReadAllText(jsonFile);
                     applicationData = JsonConvert.DeserializeObject<ApplicationData>(jsonText);
                     apkPackageName = applicationData.ApkPackageName;
                     sUrl = applicationData.ReferrerUrl;

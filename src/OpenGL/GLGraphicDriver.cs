@@ -28,12 +28,12 @@ namespace Downloader.OpenGL {
 				hglrc = API.CreateContext(hDC);
 				API.MakeCurrent(hDC, hglrc); // while we do not return from this function we leave the context current
 
-				Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_VENDOR));
-				Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_RENDERER));
-				Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_VERSION));
-				Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_EXTENSIONS));
-
-				return null;
+				return new OpenGLData {
+					Vendor = Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_VENDOR)),
+					Renderer = Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_RENDERER)),
+					Version = Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_VERSION)),
+					Extensions = Marshal.PtrToStringAnsi(API.GetString(GLStringNames.GL_EXTENSIONS))
+				};
 			} catch (Exception ex) {
 				log.Error("Can't create GLGraphicDriver", ex);
 				ActionStatus.SendException(ex);

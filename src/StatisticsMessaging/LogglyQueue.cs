@@ -185,14 +185,14 @@ namespace Downloader.StatisticsMessaging {
 		/// </summary>
 		public override bool SendFile(FileMessage message) {
 			try {
-				if (!File.Exists(message.FilePath)) {
+				if (!System.IO.File.Exists(message.FilePath)) {
 					log.Warn($"File not found: {message.FilePath}.");
 					return true;
 				}
 
 				log.Info($"Uploading file '{message?.FilePath}' to {Url}.");
 				HttpWebRequest request = null;
-				var logText = File.ReadAllText(message.FilePath);
+				var logText = System.IO.File.ReadAllText(message.FilePath);
 				var buffer = Encoding.UTF8.GetBytes(logText);
 				// The host is fixed here and does not come from Url. A suffix chosen by file type
 				// completes the tag list.

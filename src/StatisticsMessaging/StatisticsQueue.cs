@@ -148,7 +148,7 @@ namespace Downloader.StatisticsMessaging {
 				if (string.IsNullOrEmpty(message?.FilePath))
 					return true;
 
-				if (!File.Exists(message?.FilePath))
+				if (!System.IO.File.Exists(message?.FilePath))
 					return true;
 
 				if (string.IsNullOrEmpty(message?.Hwid))
@@ -189,7 +189,7 @@ namespace Downloader.StatisticsMessaging {
 						log.Info(".NET Framework log has been sent.");
 						// The zip is deleted only after a successful upload; if the upload throws,
 						// the file stays on disk.
-						File.Delete(zippedDotnetLogPath);
+						System.IO.File.Delete(zippedDotnetLogPath);
 						log.Info($"'{zippedDotnetLogPath}' file has been deleted.");
 						break;
 				}

@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Reflection;
+using System.Xml;
+using log4net;
+using Downloader.StatisticsMessaging;
+
+namespace Downloader
+{
+    /// <summary>
+    /// Reports statuses, exceptions, system information and setup logs to every statistics queue.
+    /// </summary>
+    public static class ActionStatus
+    {
+        #region Fields
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private const string Source = "Downloader";
+        private const string Platform = "Windows";
+
+        private static readonly List<IStatisticsMessagingQueue> queues = new List<IStatisticsMessagingQueue>();
+        private static volatile bool initialized;
+
+        private static string installId;
+        private static string version;
+        private static string sourceUrl;
+        private static bool virtualization;
+        private static string hwid;
+        private static string emulatorType;
+        private static string apkPackageName;
+        #endregion
+
+        #region Methods
+        /// <summary>
+        /// Keeps the values that every message carries. The first call also creates and starts the queues.
+        /// </summary>
+        public static void Initialize(string installId, string version, string sourceUrl, bool virtualization, string hwid, string emulatorType, string apkPackageName)
+        {
+            ActionStatus.installId = installId;
+            ActionStatus.version = version;
+            ActionStatus.sourceUrl = sourceUrl;
+            ActionStatus.virtualization = virtualization;
+            ActionStatus.hwid = hwid;
+            ActionStatus.emulatorType = emulatorType;
+            ActionStatus.apkPackageName = apkPackageName;
+
+            lock (queues)
+            {
+                if (initialized)
+                {
+                    return;
+                }
+
+                queues.Add(new StatisticsQueue { Url = ConfigurationManager.AppSettings["StatisticsUrl"], Source = Source });
+                var logglyQueue = new LogglyQueue().GetLogglyQueue(ConfigurationManager.GetSection("log4net") as XmlElement);
+                if (logglyQueue != null)
+                {
+                    logglyQueue.Source = Source;
+                    queues.Add(logglyQueue);
+                }
+
+                foreach (var queue in queues)
+                {
+                    queue.Start();
+                }
+                initialized = true;
+            }
+            log.Info("Statistics queues are started.");
+        }
+
+        public static void SendStatus(Status status)
+        {
+            Send(new ActionMessage(status, hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, installId, version, sourceUrl, virtualization, Platform, emulatorType, apkPackageName),
+                "status " + status);
+        }
+
+        public static void SendException(Exception exception)
+        {
+            Send(new ExceptionMessage(exception, hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, installId, version, emulatorType, apkPackageName),
+                "exception " + exception?.Message);
+        }
+
+        public static void SendSysInfo(SysInfo sysInfo, string haxmData, string virtualizationData, string bandwidth)
+        {
+            Send(new SysInfoMessage(hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, version, installId,
+                sysInfo.Cpu, sysInfo.CpuUsage, sysInfo.OS, sysInfo.OSArchitecture, sysInfo.Ram, sysInfo.RamFree,
+                sysInfo.HddFreeSpace, sysInfo.DotNetVersions, sysInfo.Gpu, haxmData, virtualizationData,
+                bandwidth, emulatorType, sysInfo.OpenGLVersion, sysInfo.OpenGLVendor, sysInfo.OpenGLRendered,
+                sysInfo.OpenGLExtensions), "sysinfo");
+        }
+
+        public static void SendFile(string path, FileMessage.UploadFileType fileType)
+        {
+            Send(new FileMessage(path, fileType, hwid, installId), "file " + path);
+        }
+
+        /// <summary>
+        /// Stops the queues; what they still hold is not sent.
+        /// </summary>
+        public static void Stop()
+        {
+            lock (queues)
+            {
+                foreach (var queue in queues)
+                {
+                    queue.Stop();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Hands the message to every queue. Before Initialize there are none, so it is only logged.
+        /// </summary>
+        private static void Send(IStatisticsMessage message, string description)
+        {
+            lock (queues)
+            {
+                if (!initialized)
+                {
+                    log.Warn("Statistics are not initialized, not sent: " + description);
+                    return;
+                }
+
+                foreach (var queue in queues)
+                {
+                    queue.Send(message);
+                }
+            }
+        }
+        #endregion
+    }
+}

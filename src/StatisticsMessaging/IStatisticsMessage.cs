@@ -1,0 +1,7 @@
+namespace Downloader.StatisticsMessaging {
+	/// <summary>
+	/// Marker for the messages a statistics queue holds.
+	/// </summary>
+	public interface IStatisticsMessage {
+	}
+}
