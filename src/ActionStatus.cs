@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml;
 using log4net;
 using Downloader.StatisticsMessaging;
@@ -18,6 +20,7 @@ namespace Downloader
 
         private const string Source = "Downloader";
         private const string Platform = "Windows";
+        private const int StopTimeoutSeconds = 5;
 
         private static readonly List<IStatisticsMessagingQueue> queues = new List<IStatisticsMessagingQueue>();
         private static volatile bool initialized;
@@ -96,10 +99,15 @@ namespace Downloader
         }
 
         /// <summary>
-        /// Stops the queues; what they still hold is not sent.
+        /// Gives the queues a few seconds to deliver what they hold, so the last statuses reach the servers, then stops them.
         /// </summary>
         public static void Stop()
         {
+            var deadline = DateTime.UtcNow.AddSeconds(StopTimeoutSeconds);
+            while (DateTime.UtcNow < deadline && !queues.All(queue => queue.IsEmpty))
+            {
+                Thread.Sleep(50);
+            }
             lock (queues)
             {
                 foreach (var queue in queues)

@@ -8,5 +8,7 @@ namespace Downloader.StatisticsMessaging {
 		void Stop();
 
 		void Send(IStatisticsMessage message);
+
+		bool IsEmpty { get; }
 	}
 }

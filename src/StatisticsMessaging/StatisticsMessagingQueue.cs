@@ -63,6 +63,16 @@ namespace Downloader.StatisticsMessaging {
 			log.Info("Statistics messaging queue stop is required.");
 		}
 
+		/// <summary>
+		/// True when every message handed to Send has been delivered.
+		/// </summary>
+		public bool IsEmpty {
+			get {
+				lock (messages)
+					return messages.Count == 0;
+			}
+		}
+
 		public virtual void Send(IStatisticsMessage message) {
 			lock (messages)
 				messages.Enqueue(message);
