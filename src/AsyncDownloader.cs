@@ -405,6 +405,9 @@ namespace Downloader
 
                 if (existLength == remoteFileLength)
                 {
+                    file.BytesReceived = existLength;
+                    file.IsComplete = true;
+                    OnDownloadingFileCompleted(file, EventArgs.Empty);
                     return true;
                 }
 

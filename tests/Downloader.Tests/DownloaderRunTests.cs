@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Downloader.Tests
+{
+    /// <summary>
+    /// Runs the README's start command once, with a fresh home, temp and registry folder, and waits until the downloader exits.
+    /// </summary>
+    public sealed class DownloaderRunFixture
+    {
+        public DownloaderRunFixture()
+        {
+            Folder = StubServer.NewFolder();
+            foreach (var name in new[] { "home", "tmp", "registry" })
+            {
+                Directory.CreateDirectory(Path.Combine(Folder, name));
+            }
+            InstallPath = Path.Combine(StubServer.Root, "src", "bin", "Debug", "net48", Program.ProductName);
+            if (Directory.Exists(InstallPath))
+            {
+                Directory.Delete(InstallPath, true);
+            }
+
+            var start = new ProcessStartInfo(Path.Combine(StubServer.Stubs, "start")) { UseShellExecute = false };
+            start.EnvironmentVariables["HOME"] = Path.Combine(Folder, "home");
+            start.EnvironmentVariables["TMPDIR"] = Path.Combine(Folder, "tmp");
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            start.EnvironmentVariables["SERVER_LOG"] = Path.Combine(Folder, "server.log");
+            start.EnvironmentVariables["PORT"] = new Random().Next(20000, 30000).ToString();
+            using (var process = Process.Start(start))
+            {
+                Exited = process.WaitForExit(180000);
+                if (!Exited)
+                {
+                    process.Kill();
+                }
+            }
+            Log = System.IO.File.ReadAllLines(Path.Combine(Folder, "server.log"));
+        }
+
+        public string Folder { get; }
+        public string InstallPath { get; }
+        public bool Exited { get; }
+        public string[] Log { get; }
+    }
+
+    public class DownloaderRunTests : IClassFixture<DownloaderRunFixture>
+    {
+        private readonly DownloaderRunFixture run;
+
+        public DownloaderRunTests(DownloaderRunFixture run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void StartUpReportsInitializationWithTheGamePackage()
+        {
+            Assert.Contains(run.Log, line => line.StartsWith("GET /action?") && line.Contains("&status=1&") && line.Contains("&apkPackageName=com.example.game"));
+        }
+
+        [Fact]
+        public void SysInfoArrivesWithOsAndFreeDiskSpace()
+        {
+            Assert.Contains(run.Log, line => line.StartsWith("POST /sysinfo ") && !line.Contains("&os=&") && !line.Contains("&hddFreeSpace=&") && line.Contains("&haxm=VT+support"));
+        }
+
+        [Fact]
+        public void DownloadsInstallsAndStartsTheInstalledProgram()
+        {
+            Assert.True(run.Exited, "The downloader did not exit by itself.");
+            foreach (var name in new[] { "BelvoTo.msi", "NDP451-KB2858728-x86-x64-AllOS-ENU.exe" })
+            {
+                Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(StubServer.Stubs, "www", "installer", name)),
+                    System.IO.File.ReadAllBytes(Path.Combine(run.Folder, "tmp", "BelvoTo_resume", name)));
+            }
+            Assert.Equal("InstallApp " + Path.Combine(run.Folder, "home", ".local", "share", "BelvoTo", "game.json"),
+                System.IO.File.ReadAllText(Path.Combine(run.InstallPath, "started.txt")).Trim());
+            Assert.NotNull(StubServer.InOrder(run.Log, new[] { "&status=8&", "&status=3&", "&status=4&" }));
+        }
+    }
+}
