@@ -90,6 +90,12 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, format, *args):
         pass  # no stderr access log
 
+    def handle(self):
+        try:
+            super().handle()
+        except (ConnectionResetError, BrokenPipeError):
+            pass  # the client closed a kept-alive connection
+
     def __getattr__(self, name):
         # Any method (PUT, DELETE, CONNECT, ...) goes to the same handler.
         if name.startswith("do_"):
