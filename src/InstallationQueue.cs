@@ -95,11 +95,11 @@ namespace Downloader
 
                                 var msiSetup = new MsiSetup(installData?.ProcessStartInfo?.FileName, installData?.ProcessStartInfo?.Arguments, Program.isQuietMode);
                                 msiSetup.SetupComplete += MsiSetup_SetupComplete;
-                                msiSetup.Start();
 
                                 Program.isMSIRunning = true;
                                 StartInstall?.Invoke(filePath, null);
                                 ActionStatus.SendStatus(Status.Start);
+                                msiSetup.Start();
                             }
                             catch (Exception exp)
                             {
