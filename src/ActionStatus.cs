@@ -30,13 +30,15 @@ namespace Downloader
         private static string sourceUrl;
         private static bool virtualization;
         private static string hwid;
+        private static string macAddress;
+        private static string ipAddressLocal;
         private static string emulatorType;
         private static string apkPackageName;
         #endregion
 
         #region Methods
         /// <summary>
-        /// Keeps the values that every message carries. The first call also creates and starts the queues.
+        /// Keeps the values that every message carries, with this machine's MAC and IP address. The first call also creates and starts the queues.
         /// </summary>
         public static void Initialize(string installId, string version, string sourceUrl, bool virtualization, string hwid, string emulatorType, string apkPackageName)
         {
@@ -45,6 +47,8 @@ namespace Downloader
             ActionStatus.sourceUrl = sourceUrl;
             ActionStatus.virtualization = virtualization;
             ActionStatus.hwid = hwid;
+            macAddress = Utility.Info.MacAddress;
+            ipAddressLocal = Utility.Info.IpAddressLocal;
             ActionStatus.emulatorType = emulatorType;
             ActionStatus.apkPackageName = apkPackageName;
 
@@ -74,19 +78,19 @@ namespace Downloader
 
         public static void SendStatus(Status status)
         {
-            Send(new ActionMessage(status, hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, installId, version, sourceUrl, virtualization, Platform, emulatorType, apkPackageName),
+            Send(new ActionMessage(status, hwid, macAddress, ipAddressLocal, installId, version, sourceUrl, virtualization, Platform, emulatorType, apkPackageName),
                 "status " + status);
         }
 
         public static void SendException(Exception exception)
         {
-            Send(new ExceptionMessage(exception, hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, installId, version, emulatorType, apkPackageName),
+            Send(new ExceptionMessage(exception, hwid, macAddress, ipAddressLocal, installId, version, emulatorType, apkPackageName),
                 "exception " + exception?.Message);
         }
 
         public static void SendSysInfo(SysInfo sysInfo, string haxmData, string virtualizationData, string bandwidth)
         {
-            Send(new SysInfoMessage(hwid, Utility.Info.MacAddress, Utility.Info.IpAddressLocal, version, installId,
+            Send(new SysInfoMessage(hwid, macAddress, ipAddressLocal, version, installId,
                 sysInfo.Cpu, sysInfo.CpuUsage, sysInfo.OS, sysInfo.OSArchitecture, sysInfo.Ram, sysInfo.RamFree,
                 sysInfo.HddFreeSpace, sysInfo.DotNetVersions, sysInfo.Gpu, haxmData, virtualizationData,
                 bandwidth, emulatorType, sysInfo.OpenGLVersion, sysInfo.OpenGLVendor, sysInfo.OpenGLRendered,

@@ -100,14 +100,7 @@ namespace Downloader
             {
                 downloader.AddFile(Program.DotNetFramework451Url);
             }
-            if (Program.isMSINeedResume)
-            {
-                downloader.AddFile(Program.msiUrl, true);
-            }
-            else
-            {
-                downloader.AddFile(Program.msiUrl);
-            }
+            downloader.AddFile(Program.msiUrl, Program.isMSINeedResume);
             downloader.DownloadingProgressChanged += (s, args) => BeginInvoke((Action)UpdateProgress);
             downloader.DownloadingFileCompleted += (s, args) => BeginInvoke((Action<File>)FileCompleted, (File)s);
 
