@@ -194,10 +194,9 @@ namespace Downloader.StatisticsMessaging {
 				HttpWebRequest request = null;
 				var logText = System.IO.File.ReadAllText(message.FilePath);
 				var buffer = Encoding.UTF8.GetBytes(logText);
-				// The host is fixed here and does not come from Url. A suffix chosen by file type
-				// completes the tag list.
+				// A suffix chosen by file type completes the tag list.
 				var inputsUrl =
-					$"https://logs-01.loggly.com/inputs/{Token}/tag/{char.ToLowerInvariant(Source[0])}{Source.Substring(1)},belvoto,";
+					$"{Url}/{Token}/tag/{char.ToLowerInvariant(Source[0])}{Source.Substring(1)},belvoto,";
 				switch (message?.FileType) {
 					case FileMessage.UploadFileType.MsiLog:
 						request = (HttpWebRequest) WebRequest.Create($"{inputsUrl}msi-log");

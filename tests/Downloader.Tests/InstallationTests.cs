@@ -35,6 +35,7 @@ namespace Downloader.Tests
             Assert.False(InstallationQueue.IsMsiInstalled);
             var lines = server.WaitFor(skip, @"^GET /action\?.*&status=3&", $@"^GET /action\?.*&status={(int)Status.MSIInstallationError}&", @"^POST /msilog\?");
             Assert.Contains("Error 1620", System.IO.File.ReadAllText(StubServer.Detail(lines[2])));
+            server.WaitFor(skip, @"^POST /inputs/downloader-input-key/tag/downloader,belvoto,msi-log .*Error 1620");
         }
 
         [Fact]
@@ -53,6 +54,7 @@ namespace Downloader.Tests
                 {
                     Assert.Equal("<html>setup failed</html>", entry.ReadToEnd());
                 }
+                server.WaitFor(skip, "^POST /inputs/downloader-input-key/tag/downloader,belvoto,dotnet-log <html>setup failed</html>$");
             }
             finally
             {
