@@ -8,9 +8,14 @@ namespace Downloader.Tests
     /// <summary>
     /// Runs the README's start command once, with a fresh home, temp and registry folder, and waits until the downloader exits.
     /// </summary>
-    public sealed class DownloaderRunFixture
+    public class DownloaderRunFixture
     {
-        public DownloaderRunFixture()
+        public DownloaderRunFixture() : this(folder => string.Empty)
+        {
+        }
+
+        /// <param name="arguments">The downloader's arguments, made from the run's folder.</param>
+        protected DownloaderRunFixture(Func<string, string> arguments)
         {
             Folder = StubServer.NewFolder();
             foreach (var name in new[] { "home", "tmp", "registry" })
@@ -23,7 +28,7 @@ namespace Downloader.Tests
                 Directory.Delete(InstallPath, true);
             }
 
-            var start = new ProcessStartInfo(Path.Combine(StubServer.Stubs, "start")) { UseShellExecute = false };
+            var start = new ProcessStartInfo(Path.Combine(StubServer.Stubs, "start"), arguments(Folder)) { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = Path.Combine(Folder, "home");
             start.EnvironmentVariables["TMPDIR"] = Path.Combine(Folder, "tmp");
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
@@ -44,6 +49,37 @@ namespace Downloader.Tests
         public string InstallPath { get; }
         public bool Exited { get; }
         public string[] Log { get; }
+    }
+
+    /// <summary>
+    /// The start command as the resume service starts the downloader: silent, with a temp folder and a data folder that exists.
+    /// </summary>
+    public sealed class SilentRunFixture : DownloaderRunFixture
+    {
+        public SilentRunFixture() : base(folder => $"/q \"{folder}/resume\" \"\" \"\" \"{Directory.CreateDirectory(Path.Combine(folder, "data")).FullName}\"")
+        {
+        }
+    }
+
+    public class SilentRunTests : IClassFixture<SilentRunFixture>
+    {
+        private readonly SilentRunFixture run;
+
+        public SilentRunTests(SilentRunFixture run)
+        {
+            this.run = run;
+        }
+
+        [Fact]
+        public void DownloadsIntoTheTempFolderArgumentAndStartsTheProgramWithTheDataFolder()
+        {
+            Assert.True(run.Exited, "The downloader did not exit by itself.");
+            Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(StubServer.Stubs, "www", "installer", "BelvoTo.msi")),
+                System.IO.File.ReadAllBytes(Path.Combine(run.Folder, "resume", "BelvoTo.msi")));
+            Assert.NotNull(StubServer.InOrder(run.Log, new[] { "&status=1&", @"&version=1\.0\.0\.0&.*&status=2&", "&status=4&" }));
+            Assert.Equal("InstallApp " + Path.Combine(run.Folder, "data", "game.json"),
+                System.IO.File.ReadAllText(Path.Combine(run.InstallPath, "started.txt")).Trim());
+        }
     }
 
     public class DownloaderRunTests : IClassFixture<DownloaderRunFixture>
