@@ -15,6 +15,11 @@ namespace Downloader.OpenGL {
 
 		private static readonly string WndClassName = "__WinOpenGL__WNDCLASS";
 
+		/// <summary>
+		/// Keeps the registered window procedure alive while native code can call it.
+		/// </summary>
+		private static readonly WndProc wndProc = MessageHandler;
+
 		private IntPtr hInstance;
 		private bool disposed;
 		private GLGraphicDriver glGraphicDriver;
@@ -31,7 +36,7 @@ namespace Downloader.OpenGL {
 
 				WNDCLASS wind_class = new WNDCLASS();
 				wind_class.style = ClassStyles.HorizontalRedraw | ClassStyles.OwnDC | ClassStyles.VerticalRedraw;
-				wind_class.lpfnWndProc = new WndProc(MessageHandler);
+				wind_class.lpfnWndProc = wndProc;
 				wind_class.cbClsExtra = 0;
 				wind_class.cbWndExtra = 0;
 				wind_class.hInstance = hInstance;
