@@ -83,8 +83,8 @@ namespace Downloader
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"].ToString();
-                emulatorType = ConfigurationManager.AppSettings["EmulatorType"].ToString();
+                gameJsonUrl = ConfigurationManager.AppSettings["GameUrl"]?.ToString();
+                emulatorType = ConfigurationManager.AppSettings["EmulatorType"]?.ToString();
                 if (string.IsNullOrEmpty(gameJsonUrl))
                 {
                     log.Error("Game json url is null.");
@@ -251,7 +251,10 @@ namespace Downloader
         {
             log.Info("Initialization.");
 
-            int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out retryCount);
+            if (int.TryParse(ConfigurationManager.AppSettings["RetryCount"], out int configRetryCount))
+            {
+                retryCount = configRetryCount;
+            }
             silentMode = ConfigurationManager.AppSettings["SilentMode"];
             silentModeArg = ConfigurationManager.AppSettings["SilentModeArg"];
             log.Info("RetryCount: " + retryCount);
@@ -420,7 +423,8 @@ namespace Downloader
             string msiUrl = string.Empty;
             try
             {
-                using (MemoryStream mStream = new MemoryStream(new WebClient().DownloadData(string.Format("{0}?q={1}", url, new Random().Next().ToString()))))
+                using (WebClient client = new WebClient())
+                using (MemoryStream mStream = new MemoryStream(client.DownloadData(string.Format("{0}?q={1}", url, new Random().Next().ToString()))))
                 using (StreamReader sr = new StreamReader(mStream))
                 {
                     JObject o = JObject.Parse(sr.ReadToEnd());
@@ -470,6 +474,7 @@ namespace Downloader
             log.Info("Reading application data from: " + jsonUrl);
             try
             {
+                Directory.CreateDirectory(localAppDataPath);
                 using (WebClient client = new WebClient())
                 {
                     client.DownloadFile(new Uri(jsonUrl + "?q=" + new Random().Next().ToString()), jsonFile);
@@ -497,7 +502,7 @@ namespace Downloader
                 ActionStatus.Initialize(installId, Application.ProductVersion, sUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
                 
                 ActionStatus.SendException(new Exception(string.Format("Exception during read Application Data. Url: {0}. {1}", jsonUrl, e.Message)));
-                if (MessageBox.Show(e.Message, "Error during read application data.", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
+                if (!isQuietMode && MessageBox.Show(e.Message, "Error during read application data.", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
                 {
                     return false;
                 }

@@ -52,11 +52,11 @@ namespace Downloader.Tests
     }
 
     /// <summary>
-    /// The start command as the resume service starts the downloader: silent, with a temp folder and a data folder that exists.
+    /// The start command as the resume service starts the downloader: silent, with a temp folder and a data folder that does not exist yet.
     /// </summary>
     public sealed class SilentRunFixture : DownloaderRunFixture
     {
-        public SilentRunFixture() : base(folder => $"/q \"{folder}/resume\" \"\" \"\" \"{Directory.CreateDirectory(Path.Combine(folder, "data")).FullName}\"")
+        public SilentRunFixture() : base(folder => $"/q \"{folder}/resume\" \"\" \"\" \"{Path.Combine(folder, "data")}\"")
         {
         }
     }
