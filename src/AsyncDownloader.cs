@@ -33,10 +33,12 @@ namespace Downloader
         public AsyncDownloader(List<string> filesUrl)
         {
             Files = new List<File>();
+            LocalDirectory = Directory.GetCurrentDirectory();
             foreach (var f in filesUrl)
             {
                 var file = new File();
                 file.UrlPath = f;
+                file.FileName = new Uri(f).Segments.Last();
                 file.LocalPath = Path.Combine(LocalDirectory, file.FileName);
                 Files.Add(file);
             }
@@ -105,7 +107,7 @@ namespace Downloader
         {
             get
             {
-                if (Files.Count > 0)
+                if (Files.Count > 0 && TotalBytes > 0)
                 {
                     long sumBytesReceived = 0;
                     foreach (File f in Files)
@@ -269,7 +271,7 @@ namespace Downloader
                 {
                     for (; i < Files.Count; i++)
                     {
-                        TotalBytes += GetFileSize(Files[i].UrlPath + "?q=" + new Random().Next().ToString());
+                        TotalBytes += GetFileSize(Files[i].UrlPath + (Files[i].UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString());
                     }
                     isGetFileSize = true;
                 }
@@ -312,7 +314,7 @@ namespace Downloader
 
                     log.InfoFormat("Start download file '{0}' from '{1}'.", file.LocalPath, file.UrlPath);
 
-                    wc.DownloadFileAsync(new Uri(file.UrlPath + "?q=" + new Random().Next().ToString()), file.LocalPath, file);
+                    wc.DownloadFileAsync(new Uri(file.UrlPath + (file.UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString()), file.LocalPath, file);
                 }
             }
             catch (Exception ex)
@@ -412,17 +414,24 @@ namespace Downloader
                 }
 
                 using (FileStream saveFileStream = new FileStream(filePath,
-            existLength > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            existLength > 0 ? FileMode.Open : FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
                     //Create the request
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(file.UrlPath + "?q=" + new Random().Next().ToString());
-                    request.AddRange((int)existLength);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(file.UrlPath + (file.UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString());
+                    request.AddRange(existLength);
 
                     long totalReceived = file.BytesReceived = existLength;
 
                     //Connect to the destination files
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
+                        // A server that ignores the range sends the whole file, which replaces the partial one.
+                        if (response.StatusCode != HttpStatusCode.PartialContent)
+                        {
+                            saveFileStream.SetLength(0);
+                            totalReceived = file.BytesReceived = 0;
+                        }
+                        saveFileStream.Seek(0, SeekOrigin.End);
                         using (Stream reader = response.GetResponseStream())
                         {
                             //Resume

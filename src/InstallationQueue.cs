@@ -105,6 +105,9 @@ namespace Downloader
                             {
                                 log.Error("Error during starting installation of MSI.", exp);
                                 ActionStatus.SendException(new Exception($"Error during starting installation of MSI. {exp}"));
+                                IsMsiInstalled = false;
+                                Program.isMSIRunning = false;
+                                Interlocked.Increment(ref filesInstalled);
                             }
                         }
                         else
@@ -112,11 +115,12 @@ namespace Downloader
                             using (var process = new Process())
                             {
                                 process.StartInfo = installData?.ProcessStartInfo;
+                                var started = false;
 
                                 try
                                 {
                                     log.Info($"Start process: '{installData?.ProcessStartInfo?.FileName}' with arguments: '{installData?.ProcessStartInfo?.Arguments}'");
-                                    process.Start();
+                                    started = process.Start();
                                 }
                                 catch (Exception exp)
                                 {
@@ -134,8 +138,11 @@ namespace Downloader
                                     ActionStatus.SendStatus(Status.DownloaderDotNetStartInstallation);
                                 }
 
-                                process?.WaitForExit();
-                                var exitCode = process?.ExitCode ?? -1;
+                                if (started)
+                                {
+                                    process.WaitForExit();
+                                }
+                                var exitCode = started ? process.ExitCode : -1;
 
                                 eventArgs.ExitCode = exitCode;
 

@@ -28,7 +28,7 @@ namespace Downloader.StatisticsMessaging {
 					$"&macAddress={message?.MacAddress}" +
 					$"&ipAddressLocal={message?.IpAddressLocal}" +
 					$"&installDate={GetISODateString()}" +
-					$"&sourceUrl={message?.SourceUrl}" +
+					$"&sourceUrl={HttpUtility.UrlEncode(message?.SourceUrl)}" +
 					"&platform=Windows" +
 					$"&version={message?.Version}" +
 					$"&virtualization={message?.Virtualization}" +

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -78,6 +79,67 @@ namespace Downloader.Tests
             Assert.True(completed?.IsComplete);
             Assert.True(downloader.IsAllFilesComplete);
             Assert.DoesNotContain(server.Lines().Skip(skip), line => line.StartsWith("GET /games/game.json"));
+        }
+
+        [Fact]
+        public void InstallersThatCannotStartStillEndTheQueueAsFailed()
+        {
+            int skip = server.Lines().Length;
+            Install(new InstallData { ProcessStartInfo = new ProcessStartInfo(Path.Combine(server.Folder, "missing-setup.exe")) { UseShellExecute = false }, FileType = InstallData.DownloadFileType.DotNet });
+            server.WaitFor(skip, $@"^GET /action\?.*&status={(int)Status.DownloaderDotNetInstallationFailed}&");
+
+            Install(new InstallData { ProcessStartInfo = new ProcessStartInfo("bad\0name.msi"), FileType = InstallData.DownloadFileType.MSI });
+            Assert.False(InstallationQueue.IsMsiInstalled);
+        }
+
+        [Fact]
+        public void ResumingFromAServerThatIgnoresTheRangeKeepsOnlyTheWholeFile()
+        {
+            string served = StubServer.NewFolder(), folder = StubServer.NewFolder();
+            byte[] whole = System.IO.File.ReadAllBytes(Path.Combine(StubServer.Stubs, "www", "games", "game.json"));
+            System.IO.File.WriteAllBytes(Path.Combine(served, "game.json"), whole);
+            System.IO.File.WriteAllBytes(Path.Combine(folder, "game.json"), whole.Take(10).ToArray());
+            int port = StubServer.FreePort();
+            using (var plain = Process.Start(new ProcessStartInfo("python3", $"-u -m http.server {port} --bind 127.0.0.1 --directory \"{served}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    plain.StandardOutput.ReadLine();
+                    var downloader = new AsyncDownloader { LocalDirectory = folder };
+                    downloader.AddFile($"http://127.0.0.1:{port}/game.json", true);
+
+                    downloader.StartDownload();
+
+                    Assert.Equal(whole, System.IO.File.ReadAllBytes(Path.Combine(folder, "game.json")));
+                }
+                finally
+                {
+                    plain.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloaderMadeFromAUrlListDownloadsIntoTheCurrentFolder()
+        {
+            string folder = StubServer.NewFolder(), current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                var downloader = new AsyncDownloader(new List<string> { "http://downloads.example/games/game.json" });
+                using (var done = new ManualResetEventSlim())
+                {
+                    downloader.DownloadingFileCompleted += (sender, e) => done.Set();
+                    downloader.StartDownload();
+                    Assert.True(done.Wait(TimeSpan.FromSeconds(20)), "Download did not finish.");
+                }
+                Assert.Equal(System.IO.File.ReadAllBytes(Path.Combine(StubServer.Stubs, "www", "games", "game.json")),
+                    System.IO.File.ReadAllBytes(Path.Combine(folder, "game.json")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
         }
 
         private static void Install(InstallData installData)

@@ -32,6 +32,7 @@ namespace Downloader.Tests
             ActionStatus.SendFile(msiLog, FileMessage.UploadFileType.MsiLog);
 
             var lines = server.WaitFor(skip, @"^GET /action\?.*&status=1&", "^POST /exception .*probe\\+failure", "^POST /sysinfo ", @"^POST /msilog\?");
+            Assert.Contains("&sourceUrl=http%3a%2f%2fgames.example%2fgame%3fref%3dad%26id%3d7&", lines[0]);
             Assert.Contains("instId=" + Info.InstallId, lines[0]);
             Assert.Contains("instId=" + Info.InstallId, lines[1]);
             Assert.Contains("instId=" + Info.InstallId, lines[2]);

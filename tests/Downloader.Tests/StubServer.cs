@@ -102,7 +102,7 @@ namespace Downloader.Tests
             try { process.Kill(); } catch (InvalidOperationException) { }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -133,7 +133,7 @@ namespace Downloader.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + Server.Port);
             Environment.SetEnvironmentVariable("PATH", StubServer.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             Program.localAppDataPath = Server.Folder;
-            ActionStatus.Initialize(Info.InstallId, "1.0.0", "http://games.example/game", false, Info.Hwid, "BelvoTo", "com.example.game");
+            ActionStatus.Initialize(Info.InstallId, "1.0.0", "http://games.example/game?ref=ad&id=7", false, Info.Hwid, "BelvoTo", "com.example.game");
         }
 
         public StubServer Server { get; }
