@@ -220,6 +220,16 @@ namespace Downloader
             }
         }
 
+        /// <summary>
+        /// Adds a random q parameter, so no cache answers in place of the server.
+        /// </summary>
+        /// <param name="url">File URL, with or without a query string</param>
+        /// <returns>Returns the URL with the q parameter</returns>
+        private static string WithRandomQuery(string url)
+        {
+            return url + (url.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString();
+        }
+
         #region Events
         /// <summary>
         /// Occurs when changed downloading of file.
@@ -271,7 +281,7 @@ namespace Downloader
                 {
                     for (; i < Files.Count; i++)
                     {
-                        TotalBytes += GetFileSize(Files[i].UrlPath + (Files[i].UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString());
+                        TotalBytes += GetFileSize(WithRandomQuery(Files[i].UrlPath));
                     }
                     isGetFileSize = true;
                 }
@@ -314,7 +324,7 @@ namespace Downloader
 
                     log.InfoFormat("Start download file '{0}' from '{1}'.", file.LocalPath, file.UrlPath);
 
-                    wc.DownloadFileAsync(new Uri(file.UrlPath + (file.UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString()), file.LocalPath, file);
+                    wc.DownloadFileAsync(new Uri(WithRandomQuery(file.UrlPath)), file.LocalPath, file);
                 }
             }
             catch (Exception ex)
@@ -417,7 +427,7 @@ namespace Downloader
             existLength > 0 ? FileMode.Open : FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
                     //Create the request
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(file.UrlPath + (file.UrlPath.Contains("?") ? "&q=" : "?q=") + new Random().Next().ToString());
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(WithRandomQuery(file.UrlPath));
                     request.AddRange(existLength);
 
                     long totalReceived = file.BytesReceived = existLength;
