@@ -114,7 +114,7 @@ namespace Downloader
                     {
                         sumBytesReceived += f.BytesReceived;
                     }
-                    return int.Parse(Math.Truncate(double.Parse(sumBytesReceived.ToString()) / double.Parse(TotalBytes.ToString()) * 100).ToString());
+                    return (int)((double)sumBytesReceived / TotalBytes * 100);
                 }
                 return 0;
             }
@@ -138,7 +138,7 @@ namespace Downloader
         {
             get
             {
-                var bytesReceived = (long)0;
+                long bytesReceived = 0;
                 foreach (File f in Files)
                 {
                     bytesReceived += f.BytesReceived;
@@ -178,17 +178,17 @@ namespace Downloader
         {
             get
             {
-                TimeSpan ts = TimeSpan.FromSeconds(TimeRemaining.TotalSeconds);
-                string AvgTimeRemaining = string.Empty;
+                TimeSpan ts = TimeRemaining;
+                string avgTimeRemaining = string.Empty;
                 if (ts.Hours >= 1)
                 {
-                    AvgTimeRemaining += ts.Hours + " hr ";
+                    avgTimeRemaining += ts.Hours + " hr ";
                 }
 
 
-                AvgTimeRemaining += string.Format("{0:00} min {1:00} s", ts.Minutes, ts.Seconds);
+                avgTimeRemaining += string.Format("{0:00} min {1:00} s", ts.Minutes, ts.Seconds);
 
-                return AvgTimeRemaining;
+                return avgTimeRemaining;
             }
         }
         /// <summary>
@@ -344,12 +344,12 @@ namespace Downloader
         private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
 
-            var tempfile = e.UserState as File;
+            var file = e.UserState as File;
 
-            if (tempfile != null)
+            if (file != null)
             {
-                tempfile.BytesReceived = e.BytesReceived;
-                tempfile.ProgressPercentage = e.ProgressPercentage;
+                file.BytesReceived = e.BytesReceived;
+                file.ProgressPercentage = e.ProgressPercentage;
 
                 OnDownloadingProgressChanged(EventArgs.Empty);
             }
@@ -357,25 +357,25 @@ namespace Downloader
 
         private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            var tempfile = (File)e.UserState;
+            var file = (File)e.UserState;
 
             if (e.Error != null)
             {
-                while (MaxRetryCount >= tempfile.RetryCount && !ResumeDownloadFile(tempfile))
+                while (MaxRetryCount >= file.RetryCount && !ResumeDownloadFile(file))
                 {
-                    tempfile.RetryCount++;
-                    log.InfoFormat("'{0}' file's retry count: {1}", tempfile.UrlPath, tempfile.RetryCount);
-                    System.Threading.Thread.Sleep(GetBackoffTimeout(tempfile.RetryCount));
+                    file.RetryCount++;
+                    log.InfoFormat("'{0}' file's retry count: {1}", file.UrlPath, file.RetryCount);
+                    System.Threading.Thread.Sleep(GetBackoffTimeout(file.RetryCount));
                 }
-                if (!tempfile.IsComplete)
+                if (!file.IsComplete)
                 {
-                    OnDownloadingFileCompleted(tempfile, EventArgs.Empty);
+                    OnDownloadingFileCompleted(file, EventArgs.Empty);
                 }
             }
             else
             {
-                tempfile.IsComplete = true;
-                OnDownloadingFileCompleted(tempfile, EventArgs.Empty);
+                file.IsComplete = true;
+                OnDownloadingFileCompleted(file, EventArgs.Empty);
             }
         }
 
@@ -430,7 +430,7 @@ namespace Downloader
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(WithRandomQuery(file.UrlPath));
                     request.AddRange(existLength);
 
-                    long totalReceived = file.BytesReceived = existLength;
+                    file.BytesReceived = existLength;
 
                     //Connect to the destination files
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -439,7 +439,7 @@ namespace Downloader
                         if (response.StatusCode != HttpStatusCode.PartialContent)
                         {
                             saveFileStream.SetLength(0);
-                            totalReceived = file.BytesReceived = 0;
+                            file.BytesReceived = 0;
                         }
                         saveFileStream.Seek(0, SeekOrigin.End);
                         using (Stream reader = response.GetResponseStream())
@@ -450,8 +450,6 @@ namespace Downloader
 
                             while ((bytesSize = reader.Read(downBuffer, 0, downBuffer.Length)) > 0)
                             {
-                                totalReceived += bytesSize;
-
                                 saveFileStream.Write(downBuffer, 0, bytesSize);
 
                                 file.BytesReceived += bytesSize;
