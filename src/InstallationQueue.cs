@@ -70,7 +70,7 @@ namespace Downloader
         /// </summary>
         public static void ExecuteInstallation(int filesToInstall)
         {
-            Thread T = new Thread(delegate (object oop)
+            Thread installationThread = new Thread(delegate (object state)
             {
                 while (Interlocked.CompareExchange(ref filesInstalled, filesToInstall, filesToInstall) != filesToInstall)
                 {
@@ -188,8 +188,8 @@ namespace Downloader
                 }
                 AllFilesInstalledEvent?.Invoke(null, null);
             });
-            T.IsBackground = true;
-            T.Start();
+            installationThread.IsBackground = true;
+            installationThread.Start();
 
 
         }

@@ -40,7 +40,7 @@ namespace Downloader
         public static string virtualizationData = string.Empty;
         public static bool isVirtualizationEnabled;
 
-        public static string sUrl = string.Empty;
+        public static string sourceUrl = string.Empty;
         public static string installId = string.Empty;
 
         public static string localAppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductName);
@@ -77,7 +77,7 @@ namespace Downloader
             log4net.Config.XmlConfigurator.Configure();
             log.InfoFormat("--------------- Downloader started v. {0} ---------------", Application.ProductVersion);
 
-            using (Mutex m_Mutex = new Mutex(false, "Global\\" + APPGUID))
+            using (Mutex mutex = new Mutex(false, "Global\\" + APPGUID))
             {
                 Application.ThreadException += new ThreadExceptionEventHandler(MainForm.UIThreadException);
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -93,7 +93,7 @@ namespace Downloader
                     return;
                 }
 
-                if (!m_Mutex.WaitOne(0, false))
+                if (!mutex.WaitOne(0, false))
                 {
                     try
                     {
@@ -278,7 +278,7 @@ namespace Downloader
 
             isVirtualizationEnabled = IsVirtualizationEnabled(sysInfo.OS.ToLowerInvariant().Contains("windows 7"), is64OS, out virtualizationData);
             log.Info(string.Format("Virtualization enabled: {0}", isVirtualizationEnabled));
-            ActionStatus.Initialize(installId, Application.ProductVersion, sUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
+            ActionStatus.Initialize(installId, Application.ProductVersion, sourceUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
             haxmInstalled = IsHaxmInstalled();
             ActionStatus.SendSysInfo(sysInfo, haxmData, virtualizationData, bandwidth);
             ActionStatus.SendStatus(Status.DownloaderInitialization);
@@ -485,7 +485,7 @@ namespace Downloader
                     string jsonText = System.IO.File.ReadAllText(jsonFile);
                     applicationData = JsonConvert.DeserializeObject<ApplicationData>(jsonText);
                     apkPackageName = applicationData.ApkPackageName;
-                    sUrl = applicationData.ReferrerUrl;
+                    sourceUrl = applicationData.ReferrerUrl;
                     log.Info("Data read from json:" + Environment.NewLine + jsonText);
                     return true;
                 }
@@ -499,7 +499,7 @@ namespace Downloader
             {
                 log.Error("Failed to read application data from: " + jsonUrl, e);
 
-                ActionStatus.Initialize(installId, Application.ProductVersion, sUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
+                ActionStatus.Initialize(installId, Application.ProductVersion, sourceUrl, isVirtualizationEnabled, hwid, emulatorType, apkPackageName);
                 
                 ActionStatus.SendException(new Exception(string.Format("Exception during read Application Data. Url: {0}. {1}", jsonUrl, e.Message)));
                 if (!isQuietMode && MessageBox.Show(e.Message, "Error during read application data.", MessageBoxButtons.OK, MessageBoxIcon.Error) == DialogResult.OK)
@@ -520,9 +520,8 @@ namespace Downloader
                     HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(url);
                     myHttpWebRequest.Method = "HEAD";
                     myHttpWebRequest.KeepAlive = false;
-                    using (HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse())
+                    using (myHttpWebRequest.GetResponse())
                     {
-                        var code = myHttpWebResponse.StatusCode;
                     }
                     return true;
                 }
@@ -538,12 +537,12 @@ namespace Downloader
             }
         }
 
-        private static bool NetworkConnectionCheck(string[] siteAddtesses)
+        private static bool NetworkConnectionCheck(string[] siteAddresses)
         {
             log.Info("Initialization of network connection checking.");
-            if (siteAddtesses != null && siteAddtesses.Length > 0 && !string.IsNullOrEmpty(siteAddtesses[0]))
+            if (siteAddresses != null && siteAddresses.Length > 0 && !string.IsNullOrEmpty(siteAddresses[0]))
             {
-                var siteConnection = new SiteConnectionChecker(siteAddtesses);
+                var siteConnection = new SiteConnectionChecker(siteAddresses);
                 if (siteConnection.IsAnyResponse())
                 {
                     log.Info("Connected to the Internet.");                  
