@@ -27,14 +27,13 @@ namespace Downloader.StatisticsMessaging {
 			try {
 				var rootUrl = string.Empty;
 				var inputKey = string.Empty;
-				var rootNode = log4NetXml;
-				if (rootNode == null) {
+				if (log4NetXml == null) {
 					log.Error("The 'log4net' section is not found in configuration.");
 					return null;
 				}
 
 				// If several appenders carry that name, the values of the last one win.
-				foreach (XmlNode childNode in rootNode) {
+				foreach (XmlNode childNode in log4NetXml) {
 					if (childNode.Attributes?["name"]?.Value != "LogglyAppender")
 						continue;
 					rootUrl = childNode.SelectSingleNode("rootUrl")?.Attributes?["value"]?.Value;
@@ -67,7 +66,6 @@ namespace Downloader.StatisticsMessaging {
 					ContractResolver = new CamelCasePropertyNamesContractResolver()
 				};
 				var isOk = false;
-				var utf8 = Encoding.UTF8;
 				// The resolver camel-cases these names, so MachineName is sent as "machineName",
 				// HWID as "hwid" and IPAddress as "ipAddress".
 				var sendedObject = new {
@@ -85,7 +83,7 @@ namespace Downloader.StatisticsMessaging {
 					ApkPackageName = message?.ApkPackageName,
 					Date = DateTime.UtcNow
 				};
-				var buffer = utf8.GetBytes(JsonConvert.SerializeObject(sendedObject, settings));
+				var buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sendedObject, settings));
 				// Only the first letter of Source is lowercased: Source "MyInstaller" gives the
 				// tag "myInstaller". An empty Source throws here, and the send counts as failed.
 				var request =
@@ -130,7 +128,6 @@ namespace Downloader.StatisticsMessaging {
 				var settings = new JsonSerializerSettings {
 					ContractResolver = new CamelCasePropertyNamesContractResolver()
 				};
-				var utf8 = Encoding.UTF8;
 				var sendedObject = new {
 					MachineName = MachineName,
 					HWID = message?.Hwid,
@@ -157,7 +154,7 @@ namespace Downloader.StatisticsMessaging {
 					OpenGlExtensions = message?.OpenGLExtensions,
 					Date = DateTime.UtcNow
 				};
-				var buffer = utf8.GetBytes(JsonConvert.SerializeObject(sendedObject, settings));
+				var buffer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sendedObject, settings));
 				var request =
 					(HttpWebRequest) WebRequest.Create(
 						$"{Url}/{Token}/tag/{char.ToLowerInvariant(Source[0])}{Source.Substring(1)},belvoto,sysInfo");
@@ -169,8 +166,7 @@ namespace Downloader.StatisticsMessaging {
 				using (var post = request.GetRequestStream())
 					post.Write(buffer, 0, buffer.Length);
 
-				using (var response = (HttpWebResponse) request.GetResponse()) {
-					var isOk = response.StatusCode == HttpStatusCode.OK;
+				using (request.GetResponse()) {
 				}
 
 				return true;
@@ -218,8 +214,7 @@ namespace Downloader.StatisticsMessaging {
 					post.Write(buffer, 0, buffer.Length);
 				}
 
-				using (var response = (HttpWebResponse) request?.GetResponse()) {
-					var isOk = response.StatusCode == HttpStatusCode.OK;
+				using (request?.GetResponse()) {
 				}
 
 				return true;

@@ -32,12 +32,12 @@ namespace Downloader.StatisticsMessaging {
 						if (messages.Count <= 0)
 							continue;
 
-						IStatisticsMessage statisticsMesssage;
+						IStatisticsMessage statisticsMessage;
 						lock (messages)
-							statisticsMesssage = messages.Peek();
+							statisticsMessage = messages.Peek();
 
 						// Dispatch runs outside the lock, so Send never waits on network I/O.
-						if (Dispatch(statisticsMesssage))
+						if (Dispatch(statisticsMessage))
 							lock (messages)
 								messages.Dequeue();
 						else

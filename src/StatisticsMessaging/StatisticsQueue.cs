@@ -100,7 +100,7 @@ namespace Downloader.StatisticsMessaging {
 				var openGlRendered = HttpUtility.UrlEncode(message?.OpenGLRendered);
 				var openGlExtensions = HttpUtility.UrlEncode(message?.OpenGLExtensions);
 				var haxm = HttpUtility.UrlEncode(message?.Haxm);
-				var virtualzation = HttpUtility.UrlEncode(message?.VirtualizationData);
+				var virtualization = HttpUtility.UrlEncode(message?.VirtualizationData);
 				var bandwidth = HttpUtility.UrlEncode(message?.Bandwidth);
 
 				var urlParams = $"hwid={message?.Hwid}" +
@@ -119,7 +119,7 @@ namespace Downloader.StatisticsMessaging {
 				                $"&gpu={gpu}" +
 				                $"&instId={message?.InstallId}" +
 				                $"&haxm={haxm}" +
-				                $"&virtualization={virtualzation}" +
+				                $"&virtualization={virtualization}" +
 				                $"&bandwidth={bandwidth}" +
 				                $"&emulatorType={message?.EmulatorType}" +
 				                $"&openGLVersion={openGlVersion}" +
